@@ -25,7 +25,7 @@ namespace DllStrgClientMan
     /// then forwarded to StrgClientMan or answered at once with an error. The session also owns the
     /// talk channels it opened and the child sessions created under it.
     /// </summary>
-    public class ControlSession : BaseSession, IDisposable
+    public partial class ControlSession : BaseSession, IDisposable
     {
         public User m_User;
 

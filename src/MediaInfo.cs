@@ -173,7 +173,7 @@ namespace DllStrgClientMan
         public UInt32		m_nFrameSequence;
     };
 
-    public class MediaSession : BaseSession
+    public partial class MediaSession : BaseSession
     {
         public unsafe static void MakeVnpHeader(vnp_header_tag* pHeader, ushort nType)
         {
