@@ -45,7 +45,7 @@ public class ControlSessionTests
         MediaCenter.GetInstance().AddMediaRequest(media);
 
         session.Req_MediaClose(9001, 5005);
-        RequestObj req = Wire.NextRequest();
+        RequestObj req = Wire.NextRequest(41);
         Assert.Equal(REQ_TYPE.MEDIA_CLOSE, req.m_nCommand);
         Assert.Equal(41, req.m_lSessionID);
         MediaReq close = (MediaReq)req.m_lstData[0];

@@ -23,11 +23,18 @@ public class Wire : IDisposable
         StrgClientMan.GetInstance().RequestHandler = req => { Requests.Add(req); return 0; };
     }
 
-    public static RequestObj NextRequest()
+    /// <summary>
+    /// The next request the host is handed from session nSessID; others are passed over.
+    /// </summary>
+    public static RequestObj NextRequest(uint nSessID)
     {
         RequestObj req;
-        Assert.True(Requests.TryTake(out req, 5000), "the host was handed no request");
-        return req;
+        while (Requests.TryTake(out req, 5000))
+        {
+            if (req.m_lSessionID == (ushort)nSessID)
+                return req;
+        }
+        throw new Xunit.Sdk.XunitException("the host was handed no request");
     }
 
     public static void Drain()
