@@ -70,21 +70,19 @@ static class Program
     }
 
     /// <summary>
-    /// A payload's public fields and their values; byte arrays longer than an OID as their length.
+    /// A payload's public fields and their values: OIDs in hex, other byte arrays (talk audio) as their length.
     /// </summary>
     static string Format(object value)
     {
         if (value == null)
             return "null";
         if (value is byte[])
-        {
-            byte[] bytes = (byte[])value;
-            return (bytes.Length <= 10) ? BitConverter.ToString(bytes).Replace("-", "") : bytes.Length + " bytes";
-        }
+            return ((byte[])value).Length + " bytes";
         if (value is string || value is Enum || value is DateTime || value.GetType().IsPrimitive)
             return value.ToString();
         if (value is IEnumerable)
             return "[" + string.Join(",", ((IEnumerable)value).Cast<object>().Select(Format)) + "]";
-        return value.GetType().Name + "{" + string.Join(" ", value.GetType().GetFields().Select(f => f.Name + "=" + Format(f.GetValue(value)))) + "}";
+        return value.GetType().Name + "{" + string.Join(" ", value.GetType().GetFields().Select(f => f.Name + "=" + (f.Name.Contains("OID") && f.GetValue(value) is byte[]
+            ? BitConverter.ToString((byte[])f.GetValue(value)).Replace("-", "") : Format(f.GetValue(value))))) + "}";
     }
 }
