@@ -45,18 +45,19 @@ namespace DllStrgClientMan
         /// </summary>
         protected void Bind(uint nParentSessID, STREAM_TYPE nStreamType)
         {
-            m_nParentSessID = nParentSessID;
-            m_nStreamType = nStreamType;
-
-            foreach (MediaReqData ReqInfo in MediaCenter.GetInstance().GetMediaRequestListWithSessID(m_nParentSessID))
+            foreach (MediaReqData ReqInfo in MediaCenter.GetInstance().GetMediaRequestListWithSessID(nParentSessID))
             {
                 Monitor.Enter(ReqInfo);
 
-                if ((ReqInfo.m_nStreamType & this.m_nStreamType) != 0)
+                if ((ReqInfo.m_nStreamType & nStreamType) != 0)
                     ReqInfo.m_MediaSess = this;
 
                 Monitor.Exit(ReqInfo);
             }
+
+            // Set last, so that a look-up by parent and stream type finds the session linked.
+            m_nStreamType = nStreamType;
+            m_nParentSessID = nParentSessID;
         }
 
         protected unsafe void BeginSendEx(MEDIA_HEADER* pHeader, Byte[] btFrame, int nOffset, int nLength)

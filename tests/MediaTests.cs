@@ -38,6 +38,17 @@ public class MediaTests
         control.Send(VNP_CMD.MEDIA_TALK_CONTROL, 9, Host.Bin((byte)0, Host.CameraOid, nStart), false);
     }
 
+    /// <summary>
+    /// No talk request from the media session within half a second: the audio sent was dropped.
+    /// </summary>
+    static void AssertNoTalk(MediaSession session)
+    {
+        RequestObj req;
+        DateTime tEnd = DateTime.Now.AddMilliseconds(500);
+        while (Wire.Requests.TryTake(out req, Math.Max(0, (int)(tEnd - DateTime.Now).TotalMilliseconds)))
+            Assert.NotEqual((ushort)session.m_nSessID, req.m_lSessionID);
+    }
+
     [Fact]
     public void TalkAudioWithMediaHeaderIsHandedOnWhenTheLastPacketArrives()
     {
@@ -92,6 +103,7 @@ public class MediaTests
         using (Wire media = Bind(nSessID, STREAM_TYPE.TALK, out session))
         {
             Audio(media, 3, 1, "before");
+            AssertNoTalk(session);
             Talk(control, 0);
             Wire.NextRequest(nSessID);
 
@@ -103,6 +115,7 @@ public class MediaTests
             Talk(control, 1);
             Assert.Equal(MEDIA_CONTROL.TALK_STOP, ((MediaTalkCtrl)Wire.NextRequest(nSessID).m_lstData[0]).m_nControl);
             Audio(media, 3, 1, "after");
+            AssertNoTalk(session);
             Talk(control, 0);
             Wire.NextRequest(nSessID);
             Audio(media, 3, 1, "last");
