@@ -233,8 +233,9 @@ namespace NetServerLib
             }
             catch (Exception ex)
             {
-                // A read fails once the connection is reset or closed.
-                NVRUtil.OutputDebugString(1, this, "BaseSession::ReceiveLoop end " + ex.Message);
+                // A read fails once the connection is reset, or closed from this end.
+                if (IsConnected)
+                    NVRUtil.OutputDebugString(1, this, "BaseSession::ReceiveLoop end " + ex.Message);
             }
 
             DisConnect();
