@@ -30,4 +30,18 @@ public class MediaReqDataTests
         req.nBandWidthLevel = 4;
         Assert.Equal(1, req.nBandWidthLevelWeight);
     }
+
+    [Fact]
+    public void CalibrateBandWidthRaisesOnlyALowerMaximumToTheMeasuredRate()
+    {
+        MediaReqData req = new MediaReqData { m_nMediaID = 901 };
+        req.SumSentByteCount(14000);
+        MediaCenter.GetInstance().AddMediaRequest(req);
+        MediaCenter.GetInstance().CalibrateBandWidth();
+        Assert.Equal(req.nSentByteRate, req.nMaxByteRate);
+
+        req.nMaxByteRate = 1000000;
+        MediaCenter.GetInstance().CalibrateBandWidth();
+        Assert.Equal(1000000, req.nMaxByteRate);
+    }
 }
