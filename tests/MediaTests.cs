@@ -19,9 +19,12 @@ public class MediaTests
         Wire media = new Wire(Host.MediaPort);
         byte[] aBind = Wire.Vnp((ushort)VNP_PACKET_TYPE.MEDIA_BIND, Host.Bin((int)nSessID, (int)nType));
         media.Stream.Write(aBind, 0, aBind.Length);
-        for (int i = 0; i < 100 && (session = (MediaSession)StrgClientMan.GetInstance().GetSessionWithParentSessID(nSessID, nType)) == null; i++)
+        session = null;
+        for (int i = 0; i < 100 && session == null; i++)
+        {
             Thread.Sleep(50);
-        session = (MediaSession)StrgClientMan.GetInstance().GetSessionWithParentSessID(nSessID, nType);
+            session = (MediaSession)StrgClientMan.GetInstance().GetSessionWithParentSessID(nSessID, nType);
+        }
         Assert.NotNull(session);
         return media;
     }
