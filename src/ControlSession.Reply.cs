@@ -62,5 +62,6 @@ namespace DllStrgClientMan
         protected int Res_DefogXML(RequestObj req) { return SendResXML(req, "DEFOG"); }
         protected int Res_BookmarkXML(RequestObj req) { return SendResXML(req, "BOOKMARK"); }
         protected int Res_GetThumbnailXML(RequestObj req) { return SendResXML(req, "THUMBNAIL"); }
+        protected int Res_AlarmOutSetupXML(RequestObj req) { return SendResXML(req, "ALARM_OUT_SETUP"); }
     }
 }

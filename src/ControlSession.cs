@@ -1452,14 +1452,11 @@ namespace DllStrgClientMan
                     return 0;
                 }
 
-                // The three working arrays hold 100 entries. A 101st matching file throws
-                // IndexOutOfRangeException in the loop below. The catch only logs it, and the
-                // method then returns 0 with nothing pruned.
-                FileInfo[] fi = new FileInfo[100];
-                FileInfo[] arrFile = new FileInfo[100];
-                string[] arrName = new string[100];
-                long[] tempLongArray = new long[100];
-                fi = dir.GetFiles("*.bmp");
+                // The three working arrays hold one entry for each bitmap in the folder.
+                FileInfo[] fi = dir.GetFiles("*.bmp");
+                FileInfo[] arrFile = new FileInfo[fi.Length];
+                string[] arrName = new string[fi.Length];
+                long[] tempLongArray = new long[fi.Length];
 
                 int nImageCount = 0;
 
@@ -1491,7 +1488,7 @@ namespace DllStrgClientMan
                 int iMax = 0;
 
                 // This is a linear scan for the largest key. iMax stays 0 when no file matched,
-                // and the null check below then skips the selection.
+                // and the count check below then skips the selection.
                 for (k = 0; k < nImageCount; k++)
                 {
                     long tempValue = tempLongArray[k];
@@ -1504,7 +1501,7 @@ namespace DllStrgClientMan
 
                 // The selection is made before the sort below, so it uses the unsorted indices.
                 // arrName is never reordered, and it still lines up with arrFile at this point.
-                if (arrName[iMax] != null)
+                if (nImageCount > 0)
                 {
                     strImage = arrName[iMax];
                     nImageSize = arrFile[iMax].Length;
@@ -2568,21 +2565,21 @@ namespace DllStrgClientMan
             req.m_nSeqID = pHeader->m_nSeqID;
             req.m_lstData.Add(alarmOutSetup);
 
-            // An unknown or non-camera UID only logs and returns 0. No reply is sent to the client
-            // on this path.
+            // An unknown UID or a non-camera unit is answered at once with an error code and is
+            // never forwarded.
             Unit unitObj = ObjectCenter.GetInstance().GetObject((uint)alarmOutSetup.m_nUID);
             if (unitObj == null)
             {
                 req.m_nResCode = RES_CODE.VTAM_UNIT_IS_NULL;
                 NVRUtil.OutputDebugString(1, this, Utility.NiwFormat("[ERROR][RES] ControlSession::Req_AlarmOutSetup Unit Obj Error! UID[{0}]", alarmOutSetup.m_nUID));
-                return 0;
+                return this.Res_AlarmOutSetupXML(req);
             }
 
             if (unitObj.GetType() != typeof(Camera))
             {
                 req.m_nResCode = RES_CODE.MEDIA_OPEN_NOT_CAMERA_ERROR;
                 NVRUtil.OutputDebugString(1, this, Utility.NiwFormat("[ERROR][RES] ControlSession::Req_AlarmOutSetup Unit Obj Error! UID[{0}]", alarmOutSetup.m_nUID));
-                return 0;
+                return this.Res_AlarmOutSetupXML(req);
             }
 
             return StrgClientMan.GetInstance().Request(req);
@@ -2600,8 +2597,9 @@ namespace DllStrgClientMan
 
             // The AutoResetEvent works as a try-lock here. A timeout of 0 never blocks. A
             // successful wait resets the event, so a second caller that arrives during the drain
-            // gets false and leaves.
-            if (this.m_ReqEvent.WaitOne(0, false))
+            // gets false and leaves. Its request may land after the drain's last pop but before
+            // the event is set again, so the gate is taken again while anything is queued.
+            while (this.m_ReqQueue.Count > 0 && this.m_ReqEvent.WaitOne(0, false))
             {
                 try
                 {
@@ -2630,15 +2628,14 @@ namespace DllStrgClientMan
                     // would stay queued.
                     m_ReqEvent.Set();
                 }
-                return 0;
             }
             
             return 0;
         }
 
         /// <summary>
-        /// All access to m_ReqQueue goes through a Monitor on the queue itself. OnConnected takes
-        /// the same lock when clearing it.
+        /// Every change to m_ReqQueue goes through a Monitor on the queue itself. OnConnected takes
+        /// the same lock when clearing it; RequestEx reads only its Count without it.
         /// </summary>
         public void PushReqQueue(RequestObj ReqObj)
         {

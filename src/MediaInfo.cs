@@ -283,7 +283,7 @@ namespace DllStrgClientMan
             {
                 if ((*((byte*)pHeader + 11) & 0x01) == 0x01)
                     m_TalkData.m_nCurPos = 0;
-                else if (m_TalkData.m_nSeqNum + 1 != *(ushort*)((byte*)pHeader + 18))
+                else if ((ushort)(m_TalkData.m_nSeqNum + 1) != *(ushort*)((byte*)pHeader + 18))
                     return;
 
                 m_TalkData.AppendPacket(btFrame, *(ushort*)((byte*)pHeader + 18));
@@ -291,7 +291,10 @@ namespace DllStrgClientMan
                 {
                     TalkCtrl = new MediaTalkCtrl();
                     System.Runtime.InteropServices.Marshal.Copy((IntPtr)(((byte*)pHeader) + 0x01), TalkCtrl.m_btOID, 0, 10);
-                    TalkCtrl.m_nUID = ObjectCenter.GetInstance().GetObject(TalkCtrl.m_btOID).m_nUID;
+                    Unit unitObj = ObjectCenter.GetInstance().GetObject(TalkCtrl.m_btOID);
+                    if (unitObj == null)
+                        return;
+                    TalkCtrl.m_nUID = unitObj.m_nUID;
                     TalkCtrl.m_nControl = MEDIA_CONTROL.media_ctrl_talk_stop_ok;
 
                     TalkAudioData TalkData = m_TalkData;
@@ -330,7 +333,7 @@ namespace DllStrgClientMan
             {
                 if ((*((byte*)pHeader2 + 2053) & 0x01) == 0x01)
                     TalkData.m_nCurPos = 0;
-                else if (TalkData.m_nSeqNum + 1 != *(ushort*)((byte*)pHeader2 + 2060))
+                else if ((ushort)(TalkData.m_nSeqNum + 1) != *(ushort*)((byte*)pHeader2 + 2060))
                     return;
 
                 m_TalkData.AppendPacket(btFrame, *(ushort*)((byte*)pHeader2 + 2060));

@@ -155,7 +155,7 @@ public class DispatchTests
         { VNP_CMD.BOOKMARK_SET, "<B><BOOKMARK camera_uid=\"101\"/><BOOKMARK camera_uid=\"999\"/></B>", "<B><BOOKMARK camera_uid=\"100\"/></B>", NotFound, NotFound },
         { VNP_CMD.BOOKMARK_SELECT, "<B camera_uid=\"999\"/>", "<B camera_uid=\"100\"/>", NotFound, NotCamera },
         { VNP_CMD.THUMBNAIL, "<T uid=\"999\"/>", "<T uid=\"100\"/>", NotFound, NotCamera },
-        { VNP_CMD.ALARM_OUT_SETUP, "<A camera_uid=\"999\"/>", "<A camera_uid=\"100\"/>", Silence, Silence },
+        { VNP_CMD.ALARM_OUT_SETUP, "<A camera_uid=\"999\"/>", "<A camera_uid=\"100\"/>", NotFound, NotCamera },
     };
 
     [Theory]

@@ -57,6 +57,13 @@ public class ImageTests
         Assert.Equal(31, Directory.GetFiles(strFolder).Length);
         Assert.False(File.Exists(Path.Combine(strFolder, "20261214120001_1.bmp")));
         Assert.True(File.Exists(Path.Combine(strFolder, "20261214120002_1.bmp")));
+
+        // More than 100 panoramas at once are still read and pruned.
+        for (int i = 100; i < 200; i++)
+            File.WriteAllText(Path.Combine(strFolder, (20261214120000 + i) + "_1.bmp"), "bitmap " + i);
+        xml = Request(VNP_CMD.PANORAMA_IMAGE, new byte[0], out aImage);
+        Assert.Equal("20261214120199_1.bmp", (string)xml.Attribute("name"));
+        Assert.Equal(31, Directory.GetFiles(strFolder).Length);
     }
 
     [Fact]

@@ -29,10 +29,10 @@ public class MediaTests
         return media;
     }
 
-    static void Audio(Wire media, byte nFlags, ushort nSeq, string strData)
+    static void Audio(Wire media, byte nFlags, ushort nSeq, string strData, byte[] aOid = null)
     {
         byte[] aData = Encoding.ASCII.GetBytes(strData);
-        byte[] aPacket = Wire.Vnp((ushort)VNP_PACKET_TYPE.MEDIA, Host.Bin((byte)0, Host.CameraOid, nFlags, new byte[6], nSeq, aData.Length, aData));
+        byte[] aPacket = Wire.Vnp((ushort)VNP_PACKET_TYPE.MEDIA, Host.Bin((byte)0, aOid ?? Host.CameraOid, nFlags, new byte[6], nSeq, aData.Length, aData));
         media.Stream.Write(aPacket, 0, aPacket.Length);
     }
 
@@ -114,6 +114,21 @@ public class MediaTests
             Audio(media, 0, 3, "gap");
             Audio(media, 2, 2, "two");
             Assert.Equal("onetwo", Encoding.ASCII.GetString(((MediaTalkCtrl)Wire.NextRequest(session.m_nSessID).m_lstData[0]).m_btFrameData));
+
+            // A message for an OID that names no unit is dropped, without an exception.
+            System.IO.TextWriter error = Console.Error;
+            System.IO.StringWriter log = new System.IO.StringWriter();
+            Console.SetError(log);
+            try
+            {
+                Audio(media, 3, 1, "nobody", Host.Oid(0xEE));
+                AssertNoTalk(session);
+            }
+            finally
+            {
+                Console.SetError(error);
+            }
+            Assert.DoesNotContain("NullReferenceException", log.ToString());
 
             Talk(control, 1);
             Assert.Equal(MEDIA_CONTROL.TALK_STOP, ((MediaTalkCtrl)Wire.NextRequest(nSessID).m_lstData[0]).m_nControl);
