@@ -1393,7 +1393,6 @@ namespace DllStrgClientMan
         /// value. A missing key makes Registry.GetValue return null. ToString then throws, and the
         /// method logs and returns false with strValue empty.
         /// </summary>
-        [return: MarshalAs(UnmanagedType.U1)]
         protected bool GetPanoramaPath(ref string strValue)
         {
             strValue = "";
@@ -1415,7 +1414,6 @@ namespace DllStrgClientMan
         /// Reads "PTZ Path" with the same outcomes as GetPanoramaPath: "No Value" when only the
         /// value is absent, and false when the key is absent.
         /// </summary>
-        [return: MarshalAs(UnmanagedType.U1)]
         protected bool GetPtzImagePath(ref string strValue)
         {
             strValue = "";
@@ -2664,7 +2662,6 @@ namespace DllStrgClientMan
         /// A connection expires after more than 60000 ms (60 s) with no heartbeat. A session that
         /// is not connected never counts as expired.
         /// </summary>
-        [return: MarshalAs(UnmanagedType.U1)]
         public bool IsExpiredHeartBeat()
         {
             uint t = (uint)NetServerLib.BaseSession.GetTickCount();
@@ -2713,7 +2710,6 @@ namespace DllStrgClientMan
         /// return directly after Remove leaves the foreach before the modified list is enumerated
         /// again, which would otherwise throw. Both exits release the lock.
         /// </summary>
-        [return: MarshalAs(UnmanagedType.U1)]
         public bool DeleteTalkUID(uint nUID)
         {
             Monitor.Enter(m_lstTalkUID);
@@ -2743,7 +2739,7 @@ namespace DllStrgClientMan
         /// Managed cleanup runs only on an explicit Dispose. Finalizer-driven calls with disposing
         /// false release nothing here.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
