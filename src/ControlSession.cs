@@ -318,8 +318,8 @@ namespace DllStrgClientMan
         /// </summary>
         protected unsafe int Req_LogIn(cmd_header_tag* pHeader, vnp_req_login_tag* pReq, NIW_PROTOCOL_TYPE protocolType)
         {
-            NVRUtil.ConvertCharToString((sbyte*)pReq, ref m_User.m_strName);
-            NVRUtil.ConvertCharToString((sbyte*)(pReq) + 65, ref m_User.m_strPassword);
+            NVRUtil.ConvertCharToString(pReq->m_szID, ref m_User.m_strName);
+            NVRUtil.ConvertCharToString(pReq->m_szPassword, ref m_User.m_strPassword);
 
             RequestObj reqObj = new RequestObj();
             reqObj.m_lSessionID = (ushort)this.m_nSessID;
@@ -414,7 +414,7 @@ namespace DllStrgClientMan
             MediaTalkCtrl cmd = new MediaTalkCtrl();
 
             // The camera OID is the 10 bytes that start at byte offset 1 of the request structure.
-            Marshal.Copy((IntPtr)((byte*)pReq + 1), cmd.m_btOID, 0, 10);
+            Marshal.Copy((IntPtr)pReq->m_aOID, cmd.m_btOID, 0, 10);
 
             Unit unitObj = ObjectCenter.GetInstance().GetObject(cmd.m_btOID);
             if (unitObj == null || unitObj.GetType() != typeof(Camera))
@@ -694,7 +694,7 @@ namespace DllStrgClientMan
 
             // The camera OID is the first 10 bytes of the record structure.
             byte[] btOID = new byte[10];
-            Marshal.Copy((IntPtr)pReq, btOID, 0, 10);
+            Marshal.Copy((IntPtr)pReq->m_aOID, btOID, 0, 10);
 
             Unit unitObj = ObjectCenter.GetInstance().GetObject(btOID);
             if (unitObj == null || unitObj.GetType() != typeof(Camera))
@@ -786,11 +786,11 @@ namespace DllStrgClientMan
         {
             RequestObj req;
 
-            byte[] btUID = new byte[10];
+            byte[] btOID = new byte[10];
             // The AlarmOut OID is the 10 bytes at byte offset 139 of the alarm-out structure.
-            Marshal.Copy((IntPtr)pReq + 139, btUID, 0, 10);
+            Marshal.Copy((IntPtr)pReq->m_aOID, btOID, 0, 10);
 
-            Unit unitObj = ObjectCenter.GetInstance().GetObject(btUID);
+            Unit unitObj = ObjectCenter.GetInstance().GetObject(btOID);
             if (unitObj == null || unitObj.GetType() != typeof(AlarmOut))
             {
                 return -1;
@@ -859,7 +859,7 @@ namespace DllStrgClientMan
             CommonLib.Control.IVRuleInfo ivReq;
 
             byte[] btOID = new byte[10];
-            Marshal.Copy((IntPtr)pReq, btOID, 0, 10);
+            Marshal.Copy((IntPtr)pReq->m_aOID, btOID, 0, 10);
 
             Unit unitObj = ObjectCenter.GetInstance().GetObject(btOID);
             if (unitObj == null || unitObj.GetType() != typeof(Camera))
@@ -955,7 +955,7 @@ namespace DllStrgClientMan
             cmd.m_nIndex = pReq->m_nIndex;
             // The control name is read as a C string starting at byte offset 10 of the request
             // structure.
-            NVRUtil.ConvertCharToString((sbyte*)pReq + 10, ref cmd.m_strName);
+            NVRUtil.ConvertCharToString(pReq->m_szName, ref cmd.m_strName);
             cmd.m_nParentPID = unitObj.m_nParentPID;
 
             req = new RequestObj();
@@ -1555,7 +1555,7 @@ namespace DllStrgClientMan
         /// </summary>
         protected unsafe long GetPtzImageName(ref string strPath, ref string strImage, vnp_ptz_image_req_tag* pReq)
         {
-            string strPTZImageID = Utility.NiwFormat("{0}", (*pReq).m_nPTZImageID);
+            string strPTZImageID = Utility.NiwFormat("{0}", pReq->m_nPTZImageID);
 
             DirectoryInfo dir = new DirectoryInfo(strPath + @"\" + strPTZImageID);
             long nImageSize = 0;
@@ -1584,7 +1584,7 @@ namespace DllStrgClientMan
                         // The two characters at index 13 must equal the preset ID padded to two
                         // digits. For example, preset 7 matches "07" and preset 12 matches "12".
                         // The first such file in GetFiles order wins.
-                        if (finfo.Name.Substring(13, 2) == Utility.NiwFormat("{0:d2}", (*pReq).m_nPresetID))
+                        if (finfo.Name.Substring(13, 2) == Utility.NiwFormat("{0:d2}", pReq->m_nPresetID))
                         {
                             strImage = finfo.Name;
                             nImageSize = finfo.Length;

@@ -177,16 +177,16 @@ namespace DllStrgClientMan
     {
         public unsafe static void MakeVnpHeader(vnp_header_tag* pHeader, ushort nType)
         {
-            *(sbyte*)pHeader = (sbyte)'V';
-            *(((sbyte*)pHeader)+1) = (sbyte)'N';
-            *(((sbyte*)pHeader)+2) = (sbyte)'P';
-            *(((sbyte*)pHeader)+3) = 0;
+            pHeader->m_aMagic[0] = (byte)'V';
+            pHeader->m_aMagic[1] = (byte)'N';
+            pHeader->m_aMagic[2] = (byte)'P';
+            pHeader->m_aMagic[3] = 0;
 
-            *(ushort*)(((sbyte*)pHeader)+4) = nType;
-            *(((sbyte*)pHeader)+6) = 1;
-            *(((sbyte*)pHeader)+7) = 0;
+            pHeader->m_nType = nType;
+            pHeader->m_nVersion = 1;
+            pHeader->m_nReserved = 0;
 
-            *(int*)(((sbyte*)pHeader)+8) = 0;
+            pHeader->m_nLength = 0;
         }
 
         public MediaSession(Socket Sock,SslStream sslStream,PROTOCOL_TYPE nPtclType)
@@ -263,7 +263,7 @@ namespace DllStrgClientMan
 
         protected unsafe void BeginSendEx(MEDIA_HEADER* pHeader, Byte[] btFrame)
         {
-            BeginSendEx(pHeader, btFrame, 0, *(int*)(((byte*)pHeader) + 20));
+            BeginSendEx(pHeader, btFrame, 0, pHeader->m_nFrameLength);
         }
 
         protected bool CheckMediaAuthority(CommonLib.MediaObj MedObj)
@@ -281,16 +281,16 @@ namespace DllStrgClientMan
 
             if (m_TalkData.m_nControl == MEDIA_CONTROL.media_ctrl_talk_start_ok)
             {
-                if ((*((byte*)pHeader + 11) & 0x01) == 0x01)
+                if ((pHeader->m_nFlags & 0x01) == 0x01)
                     m_TalkData.m_nCurPos = 0;
-                else if ((ushort)(m_TalkData.m_nSeqNum + 1) != *(ushort*)((byte*)pHeader + 18))
+                else if ((ushort)(m_TalkData.m_nSeqNum + 1) != pHeader->m_nSequence)
                     return;
 
-                m_TalkData.AppendPacket(btFrame, *(ushort*)((byte*)pHeader + 18));
-                if ((*((byte*)pHeader + 11) & 0x02) == 0x02)
+                m_TalkData.AppendPacket(btFrame, pHeader->m_nSequence);
+                if ((pHeader->m_nFlags & 0x02) == 0x02)
                 {
                     TalkCtrl = new MediaTalkCtrl();
-                    System.Runtime.InteropServices.Marshal.Copy((IntPtr)(((byte*)pHeader) + 0x01), TalkCtrl.m_btOID, 0, 10);
+                    System.Runtime.InteropServices.Marshal.Copy((IntPtr)pHeader->m_aOID, TalkCtrl.m_btOID, 0, 10);
                     Unit unitObj = ObjectCenter.GetInstance().GetObject(TalkCtrl.m_btOID);
                     if (unitObj == null)
                         return;
@@ -331,24 +331,24 @@ namespace DllStrgClientMan
 
             if (TalkData.m_nControl == MEDIA_CONTROL.media_ctrl_talk_start_ok)
             {
-                if ((*((byte*)pHeader2 + 2053) & 0x01) == 0x01)
+                if ((pHeader2->m_nFlags & 0x01) == 0x01)
                     TalkData.m_nCurPos = 0;
-                else if ((ushort)(TalkData.m_nSeqNum + 1) != *(ushort*)((byte*)pHeader2 + 2060))
+                else if ((ushort)(TalkData.m_nSeqNum + 1) != pHeader2->m_nSequence)
                     return;
 
-                m_TalkData.AppendPacket(btFrame, *(ushort*)((byte*)pHeader2 + 2060));
-                if ((*((byte*)pHeader2 + 2053) & 0x02) == 0x02)
+                m_TalkData.AppendPacket(btFrame, pHeader2->m_nSequence);
+                if ((pHeader2->m_nFlags & 0x02) == 0x02)
                 {
                     TalkCtrl = new MediaMultiTalkCtrl();
 
-                    uint nUIDCount = *(uint*)((byte*)pHeader2 + 2049);
+                    uint nUIDCount = pHeader2->m_nUIDCount;
                     uint nMaxUIDCount = (2049 - 0x01) / 4;
                     if (nUIDCount > nMaxUIDCount)
                         nUIDCount = nMaxUIDCount;
 
                     for (int i = 0; (uint)i < nUIDCount; i++)
                     {
-                        TalkCtrl.m_lstUID.Add(*(uint*)((byte*)pHeader2+0x01+i*4));
+                        TalkCtrl.m_lstUID.Add(pHeader2->m_aUID[i]);
                     }
 
                     TalkCtrl.m_nControl = MEDIA_CONTROL.media_ctrl_talk_stop_ok;
