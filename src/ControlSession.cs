@@ -2423,15 +2423,15 @@ namespace DllStrgClientMan
             req.m_nParam2 = -1;
             // Header commands 105, 106 and 107 select set, delete and lock. Any other command
             // leaves m_nCommand at its default.
-            switch (pHeader->m_nCommand)
+            switch ((VNP_CMD)pHeader->m_nCommand)
             {
-                case 105:
+                case VNP_CMD.BOOKMARK_SET:
                     req.m_nCommand = REQ_TYPE.BOOKMARK_SET;
                     break;
-                case 106:
+                case VNP_CMD.BOOKMARK_DEL:
                     req.m_nCommand = REQ_TYPE.BOOKMARK_DEL;
                     break;
-                case 107:
+                case VNP_CMD.BOOKMARK_LOCK:
                     req.m_nCommand = REQ_TYPE.BOOKMARK_LOCK;
                     break;
             }
