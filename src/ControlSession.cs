@@ -391,11 +391,11 @@ namespace DllStrgClientMan
             bool isDaylight = tz.IsDaylightSavingTime(DateTime.Now);
 
             int* timezone = Module1.__timezone();
-            xmlelement.SetAttribute("timezone", (int)*timezone);
+            xmlelement.SetAttribute("timezone", *timezone);
 
             // daylight is "1" only when TimeZoneInfo says daylight time is in effect now and the
             // __daylight flag is also 1. If either is false, the reply says "0".
-            if (isDaylight == true && *Module1.__daylight()==1)
+            if (isDaylight && *Module1.__daylight() == 1)
             {
                 xmlelement.SetAttribute("daylight", "1");
             }
@@ -539,10 +539,10 @@ namespace DllStrgClientMan
             XMLHelper xmlhelper = null;
             XElement xmlData = GetElement(packet, ref xmlhelper);
 
-            uint nMediaId = (uint)Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "mid", "0"));
-            int nCmd = (int)Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "cmd", "0"));
-            int nSpeed = (int)Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "speed", "0"));
-            int nTimePos = (int)Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "time_pos", "0"));
+            uint nMediaId = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "mid", "0"));
+            int nCmd = Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "cmd", "0"));
+            int nSpeed = Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "speed", "0"));
+            int nTimePos = Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "time_pos", "0"));
 
             MediaReqData MedReqData = MediaCenter.GetInstance().GetMediaRequest(nMediaId);
             // The return values match the binary path: 65535 for an unknown media ID and -1 for a
@@ -713,7 +713,7 @@ namespace DllStrgClientMan
             // it keeps the Record default.
             if ((pReq->m_nRecTyype & 8) != 0)
             {
-                recData.m_isStartManual = (pReq->m_isStartManual != 0) ? true : false;
+                recData.m_isStartManual = pReq->m_isStartManual != 0;
             }
 
             req = new RequestObj();
@@ -1082,10 +1082,10 @@ namespace DllStrgClientMan
             Buffer.BlockCopy(camera.m_byteOID, 0, btOID, 0, btOID.Length);
             // For a position set, the UID comes from the client structure. The get variants take
             // it from the resolved camera.
-            ptzReq.m_nUID = (pReq->m_nUID);
-            ptzReq.m_nPan = (pReq->m_nPan);
-            ptzReq.m_nTilt = (pReq->m_nTilt);
-            ptzReq.m_nZoom = (pReq->m_nZoom);
+            ptzReq.m_nUID = pReq->m_nUID;
+            ptzReq.m_nPan = pReq->m_nPan;
+            ptzReq.m_nTilt = pReq->m_nTilt;
+            ptzReq.m_nZoom = pReq->m_nZoom;
             ptzReq.m_nParentPID = camera.m_nParentPID;
 
             req = new RequestObj();
@@ -1420,7 +1420,7 @@ namespace DllStrgClientMan
             string KeyPath = @"HKEY_LOCAL_MACHINE\SOFTWARE\Quavilor\VSS\IV";
             try
             {
-                strValue = (string)Microsoft.Win32.Registry.GetValue(KeyPath, "PTZ Path", "No Value").ToString();
+                strValue = Microsoft.Win32.Registry.GetValue(KeyPath, "PTZ Path", "No Value").ToString();
             }
             catch (Exception ex)
             {
@@ -1635,9 +1635,7 @@ namespace DllStrgClientMan
             {
                 CommonLib.Control.DetectionArea detectionArea = new CommonLib.Control.DetectionArea();
 
-                bool bEnable = (Convert.ToInt32(XMLHelper.GetAttribute(no, "enable", "0")) != 0) ? true : false;
-
-                detectionArea.m_bEnable = bEnable;
+                detectionArea.m_bEnable = Convert.ToInt32(XMLHelper.GetAttribute(no, "enable", "0")) != 0;
 
                 // Point
                 IEnumerable<XElement> elementPoint = no.Elements("POINT");
@@ -1663,9 +1661,7 @@ namespace DllStrgClientMan
                 virtualRule.m_nRuleID = Convert.ToUInt32(XMLHelper.GetAttribute(no, "rule_id", "0"));
                 virtualRule.m_nIvRuleType = (IV_RULE_TYPE)Convert.ToInt32(XMLHelper.GetAttribute(no, "iv_rule_type", "0"));
                 virtualRule.m_nIvRuleDetectType = (IV_RULE_DETECT_TYPE)Convert.ToInt32(XMLHelper.GetAttribute(no, "iv_rule_detection_type", "0"));
-                bool bEnable = (Convert.ToInt32(XMLHelper.GetAttribute(no, "enable", "0")) != 0) ? true : false;
-
-                virtualRule.m_bEnable = bEnable;
+                virtualRule.m_bEnable = Convert.ToInt32(XMLHelper.GetAttribute(no, "enable", "0")) != 0;
 
                 // Point
                 IEnumerable<XElement> elementPoint = no.Elements("POINT");
@@ -1734,7 +1730,7 @@ namespace DllStrgClientMan
             req.m_nSeqID = pHeader->m_nSeqID;
             req.m_lstData.Add(iEnhancementOption);
 
-            Unit unitObj = ObjectCenter.GetInstance().GetObject((uint)iEnhancementOption.m_nUID);
+            Unit unitObj = ObjectCenter.GetInstance().GetObject(iEnhancementOption.m_nUID);
             if (unitObj == null)
             {
                 req.m_nResCode = RES_CODE.VTAM_UNIT_IS_NULL;
@@ -1771,8 +1767,7 @@ namespace DllStrgClientMan
 
             iEnhancement.m_nUID = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "camera_uid", "0"));
             iEnhancement.m_nParameter = (IMAGE_ENHANCEMENT_PARAM)Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "parameter", IMAGE_ENHANCEMENT_PARAM.NONE));
-            bool bEnable = (Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "dis_enable", "0")) != 0) ? true : false;
-            iEnhancement.m_bDISEnable = bEnable;
+            iEnhancement.m_bDISEnable = Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "dis_enable", "0")) != 0;
 
             req = new RequestObj();
             req.m_ProtocolType = NIW_PROTOCOL_TYPE.XML;
@@ -1781,7 +1776,7 @@ namespace DllStrgClientMan
             req.m_nSeqID = pHeader->m_nSeqID;
             req.m_lstData.Add(iEnhancement);
 
-            Unit unitObj = ObjectCenter.GetInstance().GetObject((uint)iEnhancement.m_nUID);
+            Unit unitObj = ObjectCenter.GetInstance().GetObject(iEnhancement.m_nUID);
             if (unitObj == null)
             {
                 req.m_nResCode = RES_CODE.VTAM_UNIT_IS_NULL;
@@ -1818,8 +1813,7 @@ namespace DllStrgClientMan
 
             iEnhancement.m_nUID = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "camera_uid", "0"));
             iEnhancement.m_nParameter = (IMAGE_ENHANCEMENT_PARAM)Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "parameter", IMAGE_ENHANCEMENT_PARAM.NONE));
-            bool bEnable = (Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "dis_enable", "0")) != 0) ? true : false;
-            iEnhancement.m_bDISEnable = bEnable;
+            iEnhancement.m_bDISEnable = Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "dis_enable", "0")) != 0;
 
             req = new RequestObj();
             req.m_ProtocolType = NIW_PROTOCOL_TYPE.XML;
@@ -1828,7 +1822,7 @@ namespace DllStrgClientMan
             req.m_nSeqID = pHeader->m_nSeqID;
             req.m_lstData.Add(iEnhancement);
 
-            Unit unitObj = ObjectCenter.GetInstance().GetObject((uint)iEnhancement.m_nUID);
+            Unit unitObj = ObjectCenter.GetInstance().GetObject(iEnhancement.m_nUID);
             if (unitObj == null)
             {
                 req.m_nResCode = RES_CODE.VTAM_UNIT_IS_NULL;
@@ -1880,7 +1874,7 @@ namespace DllStrgClientMan
             req.m_nSeqID = pHeader->m_nSeqID;
             req.m_lstData.Add(iCamera);
 
-            Unit unitObj = ObjectCenter.GetInstance().GetObject((uint)iCamera.m_nUID);
+            Unit unitObj = ObjectCenter.GetInstance().GetObject(iCamera.m_nUID);
             if (unitObj == null)
             {
                 req.m_nResCode = RES_CODE.VTAM_UNIT_IS_NULL;
@@ -1936,7 +1930,7 @@ namespace DllStrgClientMan
             req.m_nSeqID = pHeader->m_nSeqID;
             req.m_lstData.Add(iCamera);
 
-            Unit unitObj = ObjectCenter.GetInstance().GetObject((uint)iCamera.m_nUID);
+            Unit unitObj = ObjectCenter.GetInstance().GetObject(iCamera.m_nUID);
             if (unitObj == null)
             {
                 req.m_nResCode = RES_CODE.VTAM_UNIT_IS_NULL;
@@ -1991,7 +1985,7 @@ namespace DllStrgClientMan
             req.m_nSeqID = pHeader->m_nSeqID;
             req.m_lstData.Add(iCamera);
 
-            Unit unitObj = ObjectCenter.GetInstance().GetObject((uint)iCamera.m_nUID);
+            Unit unitObj = ObjectCenter.GetInstance().GetObject(iCamera.m_nUID);
             if (unitObj == null)
             {
                 req.m_nResCode = RES_CODE.VTAM_UNIT_IS_NULL;
@@ -2037,7 +2031,7 @@ namespace DllStrgClientMan
             req.m_nSeqID = pHeader->m_nSeqID;
             req.m_lstData.Add(autoTracking);
 
-            Unit unitObj = ObjectCenter.GetInstance().GetObject((uint)autoTracking.m_nUID);
+            Unit unitObj = ObjectCenter.GetInstance().GetObject(autoTracking.m_nUID);
             if (unitObj == null)
             {
                 req.m_nResCode = RES_CODE.VTAM_UNIT_IS_NULL;
@@ -2083,7 +2077,7 @@ namespace DllStrgClientMan
             req.m_nSeqID = pHeader->m_nSeqID;
             req.m_lstData.Add(autoTrackingControl);
 
-            Unit unitObj = ObjectCenter.GetInstance().GetObject((uint)autoTrackingControl.m_nUID);
+            Unit unitObj = ObjectCenter.GetInstance().GetObject(autoTrackingControl.m_nUID);
             if (unitObj == null)
             {
                 req.m_nResCode = RES_CODE.VTAM_UNIT_IS_NULL;
@@ -2120,8 +2114,7 @@ namespace DllStrgClientMan
 
             autoTracking.m_nUID = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "camera_uid", "0"));
             autoTracking.m_nParameter = (AUTOTRACKING_PARAM)Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "parameter", AUTOTRACKING_PARAM.NONE));
-            bool bEnable = (Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "enable", "0")) != 0) ? true : false;
-            autoTracking.m_bEnable = bEnable;
+            autoTracking.m_bEnable = Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "enable", "0")) != 0;
 
             req = new RequestObj();
             req.m_ProtocolType = NIW_PROTOCOL_TYPE.XML;
@@ -2130,7 +2123,7 @@ namespace DllStrgClientMan
             req.m_nSeqID = pHeader->m_nSeqID;
             req.m_lstData.Add(autoTracking);
 
-            Unit unitObj = ObjectCenter.GetInstance().GetObject((uint)autoTracking.m_nUID);
+            Unit unitObj = ObjectCenter.GetInstance().GetObject(autoTracking.m_nUID);
             if (unitObj == null)
             {
                 req.m_nResCode = RES_CODE.VTAM_UNIT_IS_NULL;
@@ -2167,8 +2160,7 @@ namespace DllStrgClientMan
 
             autoTracking.m_nUID = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "camera_uid", "0"));
             autoTracking.m_nParameter = (AUTOTRACKING_PARAM)Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "parameter", AUTOTRACKING_PARAM.NONE));
-            bool bEnable = (Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "enable", "0")) != 0) ? true : false;
-            autoTracking.m_bEnable = bEnable;
+            autoTracking.m_bEnable = Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "enable", "0")) != 0;
 
             req = new RequestObj();
             req.m_ProtocolType = NIW_PROTOCOL_TYPE.XML;
@@ -2177,7 +2169,7 @@ namespace DllStrgClientMan
             req.m_nSeqID = pHeader->m_nSeqID;
             req.m_lstData.Add(autoTracking);
 
-            Unit unitObj = ObjectCenter.GetInstance().GetObject((uint)autoTracking.m_nUID);
+            Unit unitObj = ObjectCenter.GetInstance().GetObject(autoTracking.m_nUID);
             if (unitObj == null)
             {
                 req.m_nResCode = RES_CODE.VTAM_UNIT_IS_NULL;
@@ -2235,7 +2227,7 @@ namespace DllStrgClientMan
             req.m_nSeqID = pHeader->m_nSeqID;
             req.m_lstData.Add(imageFocus);
 
-            Unit unitObj = ObjectCenter.GetInstance().GetObject((uint)imageFocus.m_nUID);
+            Unit unitObj = ObjectCenter.GetInstance().GetObject(imageFocus.m_nUID);
             if (unitObj == null)
             {
                 req.m_nResCode = RES_CODE.VTAM_UNIT_IS_NULL;
@@ -2281,7 +2273,7 @@ namespace DllStrgClientMan
             req.m_nSeqID = pHeader->m_nSeqID;
             req.m_lstData.Add(imageFocusControl);
 
-            Unit unitObj = ObjectCenter.GetInstance().GetObject((uint)imageFocusControl.m_nUID);
+            Unit unitObj = ObjectCenter.GetInstance().GetObject(imageFocusControl.m_nUID);
             if (unitObj == null)
             {
                 req.m_nResCode = RES_CODE.VTAM_UNIT_IS_NULL;
@@ -2316,7 +2308,7 @@ namespace DllStrgClientMan
             defog.m_nUID = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "uid", "0"));
             // get defaults to true: any non-zero value, or a missing attribute, makes this a
             // query. mode and level default to 1.
-            defog.m_bGet = (Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "get", "1")) == 0) ? false : true;
+            defog.m_bGet = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "get", "1")) != 0;
             defog.m_nMode = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "mode", "1"));
             defog.m_nLevel = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "level", "1"));
 
@@ -2327,7 +2319,7 @@ namespace DllStrgClientMan
             req.m_nSeqID = pHeader->m_nSeqID;
             req.m_lstData.Add(defog);
 
-            Unit unitObj = ObjectCenter.GetInstance().GetObject((uint)defog.m_nUID);
+            Unit unitObj = ObjectCenter.GetInstance().GetObject(defog.m_nUID);
             if (unitObj == null)
             {
                 req.m_nResCode = RES_CODE.VTAM_UNIT_IS_NULL;
@@ -2375,11 +2367,11 @@ namespace DllStrgClientMan
                 bookmarkObj.m_nEndTime = (UInt32)Convert.ToInt32(XMLHelper.GetAttribute(no, "end_time", "0"));
                 bookmarkObj.m_strDescription = XMLHelper.GetAttribute(no, "description");
                 bookmarkObj.m_nOverlapTrackID = Convert.ToInt32(XMLHelper.GetAttribute(no, "overlap_trackID", "0"));
-                bookmarkObj.m_nLockingFlag = (UInt32)Convert.ToUInt32(XMLHelper.GetAttribute(no, "lock_flag", "0"));  
+                bookmarkObj.m_nLockingFlag = Convert.ToUInt32(XMLHelper.GetAttribute(no, "lock_flag", "0"));
 
                 bookmarkObj.m_nMType = (ushort)Convert.ToUInt32(XMLHelper.GetAttribute(no, "mtype", "0"));
 
-                Unit camera = ObjectCenter.GetInstance().GetObject((uint)bookmarkObj.m_nCameraUID);
+                Unit camera = ObjectCenter.GetInstance().GetObject(bookmarkObj.m_nCameraUID);
 
                 string strOID = null;
                 byte[] byteOID = new byte[10];
@@ -2394,7 +2386,7 @@ namespace DllStrgClientMan
                 bookmarkObj.m_strCameraOID = strOID;
 
                 // 북마크 설정, 삭제 요청시 유닛이 없으면 북마크 설정 실패 전송
-                Unit unitObj2 = ObjectCenter.GetInstance().GetObject((uint)bookmarkObj.m_nCameraUID);
+                Unit unitObj2 = ObjectCenter.GetInstance().GetObject(bookmarkObj.m_nCameraUID);
                 if (unitObj2 == null)
                 {
                     req.m_nResCode = RES_CODE.VTAM_UNIT_IS_NULL;
@@ -2519,7 +2511,7 @@ namespace DllStrgClientMan
             req.m_nSeqID = pHeader->m_nSeqID;
             req.m_lstData.Add(thumbnail);
 
-            Unit unitObj = ObjectCenter.GetInstance().GetObject((uint)thumbnail.m_nUID);
+            Unit unitObj = ObjectCenter.GetInstance().GetObject(thumbnail.m_nUID);
             if (unitObj == null)
             {
                 req.m_nResCode = RES_CODE.VTAM_UNIT_IS_NULL;
@@ -2664,7 +2656,7 @@ namespace DllStrgClientMan
         /// </summary>
         public bool IsExpiredHeartBeat()
         {
-            uint t = (uint)NetServerLib.BaseSession.GetTickCount();
+            uint t = NetServerLib.BaseSession.GetTickCount();
             if (this.IsConnected && Win32API.GetTickDiff(m_tHeartbeat, t) > 60000)
             {
                 return true;

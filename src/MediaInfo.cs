@@ -762,7 +762,7 @@ namespace DllStrgClientMan
                 {
                     foreach (Unit Obj in m_lstUnit)
                     {
-                        if ((Obj).GetType() == typeof(Camera) && ((Camera)Obj).m_nUID == nCameraUID)
+                        if (Obj.GetType() == typeof(Camera) && Obj.m_nUID == nCameraUID)
                             bExist = true;
                     }
 
@@ -770,7 +770,7 @@ namespace DllStrgClientMan
                     {
                         foreach (Unit Obj in GetObjectsWithParentUID(nCameraUID))
                         {
-                            if ((Obj).GetType() == typeof(Video) && ((Video)Obj).m_byteOID[8] == nProfileIndex)
+                            if (Obj.GetType() == typeof(Video) && ((Video)Obj).m_byteOID[8] == nProfileIndex)
                             {
                                 t = Obj;
                                 Monitor.Exit(m_lstUnit);
