@@ -86,26 +86,14 @@ namespace DllStrgClientMan
         /// </summary>
         protected XElement GetElement(RecvPacket packet, ref XMLHelper xmlHelper)
         {
-            XElement xmlData = null;
-            XMLHelper xmlhelper = new XMLHelper(packet.Buffer, HEADER_SIZE);
-            xmlHelper = xmlhelper;
-            if (xmlhelper != null)
-            {
-                xmlData = xmlhelper.GetRootElement();
-            }
-            return xmlData;
+            xmlHelper = new XMLHelper(packet.Buffer, HEADER_SIZE);
+            return xmlHelper.GetRootElement();
         }
         protected XElement GetElementExtra(RecvPacket packet, ref XMLHelper xmlHelper)
         {
-            XElement xmlData = null;
             // This differs from GetElement only in the extra flag passed to XMLHelper.
-            XMLHelper xmlhelper = new XMLHelper(packet.Buffer, HEADER_SIZE, true);
-            xmlHelper = xmlhelper;
-            if (xmlhelper != null)
-            {
-                xmlData = xmlhelper.GetRootElement();
-            }
-            return xmlData;
+            xmlHelper = new XMLHelper(packet.Buffer, HEADER_SIZE, true);
+            return xmlHelper.GetRootElement();
         }
 
         /// <summary>
@@ -519,8 +507,7 @@ namespace DllStrgClientMan
 
             // m_nTimePos is taken as time_t seconds interpreted as UTC. Playback controls such as
             // STOP and STEP, which ignore the position, still carry it.
-            DateTime dt = NVRUtil.ConvertTimeTToDateTime(pReq->m_nTimePos, DateTimeKind.Utc);
-            cmd.m_tStart = dt;
+            cmd.m_tStart = NVRUtil.ConvertTimeTToDateTime(pReq->m_nTimePos, DateTimeKind.Utc);
 
             RequestObj req = new RequestObj();
             req.m_lSessionID = (ushort)this.m_nSessID;
@@ -602,8 +589,7 @@ namespace DllStrgClientMan
                     break;
             }
 
-            DateTime dt = NVRUtil.ConvertTimeTToDateTime(nTimePos, DateTimeKind.Utc);
-            cmd.m_tStart = dt;
+            cmd.m_tStart = NVRUtil.ConvertTimeTToDateTime(nTimePos, DateTimeKind.Utc);
 
             RequestObj req = new RequestObj();
             req.m_ProtocolType = NIW_PROTOCOL_TYPE.XML;
@@ -660,22 +646,16 @@ namespace DllStrgClientMan
         {
             RequestObj req;
             CommonLib.Control.OverlapTrack track;
-            XElement xmlData = null;
             XMLHelper xmlhelper = new XMLHelper(packet.Buffer, HEADER_SIZE);
-            if (xmlhelper != null)
-            {
-                xmlData = xmlhelper.GetRootElement();
-            }
+            XElement xmlData = xmlhelper.GetRootElement();
 
             int nStart = Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "start", "0"));
             int nEnd = Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "end", "0"));
 
             track = new CommonLib.Control.OverlapTrack();
 
-            DateTime dtStart = NVRUtil.ConvertTimeTToDateTime(nStart, DateTimeKind.Utc);
-            track.m_tStart = dtStart;
-            DateTime dtEnd = NVRUtil.ConvertTimeTToDateTime(nEnd, DateTimeKind.Utc);
-            track.m_tEnd = dtEnd;
+            track.m_tStart = NVRUtil.ConvertTimeTToDateTime(nStart, DateTimeKind.Utc);
+            track.m_tEnd = NVRUtil.ConvertTimeTToDateTime(nEnd, DateTimeKind.Utc);
 
             req = new RequestObj();
             req.m_ProtocolType = NIW_PROTOCOL_TYPE.XML;
@@ -1354,7 +1334,6 @@ namespace DllStrgClientMan
             int uid = Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "uid"));
             int nMode = Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "mode"));
 
-            Camera camera = ObjectCenter.GetInstance().GetObject((uint)uid) as Camera;
             cmd.m_nUID = (uint)uid;
             cmd.m_nMode = (DAY_NIGHT_MODE)nMode;
 
@@ -1568,9 +1547,7 @@ namespace DllStrgClientMan
                     return 0;
                 }
 
-                FileInfo[] fi = new FileInfo[100];
-
-                fi = dir.GetFiles("*.jpg");
+                FileInfo[] fi = dir.GetFiles("*.jpg");
 
                 Regex re = new Regex(@"_[0-9][0-9]_[0-9]{6}.jpg");
 
@@ -1609,19 +1586,14 @@ namespace DllStrgClientMan
         /// </summary>
         protected unsafe int Req_ForensicSearch(cmd_header_tag* pHeader, RecvPacket packet)
         {
-            XMLHelper xmlResponse = new XMLHelper("FORENSIC_SEARCH");
-
             RequestObj req;
             CommonLib.Control.ForensicSearch fSearch;
 
             XMLHelper xmlhelper = null;
             XElement xmlData = GetElement(packet, ref xmlhelper);
 
-            string strRequest = xmlhelper.ToString();
             fSearch = new CommonLib.Control.ForensicSearch();
-            int EnumValue = (Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "detection_area_type", "0")));
-
-            fSearch.m_nDetectionAreaType = (IV_RULE_DETECTION_AREA_TYPE)EnumValue;
+            fSearch.m_nDetectionAreaType = (IV_RULE_DETECTION_AREA_TYPE)Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "detection_area_type", "0"));
 
             fSearch.m_nUID = Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "uid", "0"));
             fSearch.m_nTrackID = Convert.ToInt32(XMLHelper.GetAttribute(xmlData, "track_id", "0"));
@@ -1709,15 +1681,12 @@ namespace DllStrgClientMan
         /// </summary>
         protected unsafe int Req_ImageEnhancementOptions(cmd_header_tag* pHeader, RecvPacket packet)
         {
-            XMLHelper xmlResponse = new XMLHelper("IMAGE_ENHANCEMENT_OPTIONS");
-
             RequestObj req;
             CommonLib.Control.ImageEnhancementOptions iEnhancementOption;
 
             XMLHelper xmlhelper = null;
             XElement xmlData = GetElement(packet, ref xmlhelper);
 
-            string strRequest = xmlhelper.ToString();
             iEnhancementOption = new CommonLib.Control.ImageEnhancementOptions();
 
             iEnhancementOption.m_nUID = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "camera_uid", "0"));
@@ -1754,15 +1723,12 @@ namespace DllStrgClientMan
         /// </summary>
         protected unsafe int Req_ImageEnhancementGet(cmd_header_tag* pHeader, RecvPacket packet)
         {
-            XMLHelper xmlResponse = new XMLHelper("IMAGE_ENHANCEMENT");
-
             RequestObj req;
             CommonLib.Control.ImageEnhancement iEnhancement;
 
             XMLHelper xmlhelper = null;
             XElement xmlData = GetElement(packet, ref xmlhelper);
 
-            string strRequest = xmlhelper.ToString();
             iEnhancement = new CommonLib.Control.ImageEnhancement();
 
             iEnhancement.m_nUID = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "camera_uid", "0"));
@@ -1800,15 +1766,12 @@ namespace DllStrgClientMan
         /// </summary>
         protected unsafe int Req_ImageEnhancementSet(cmd_header_tag* pHeader, RecvPacket packet)
         {
-            XMLHelper xmlResponse = new XMLHelper("IMAGE_ENHANCEMENT");
-
             RequestObj req;
             CommonLib.Control.ImageEnhancement iEnhancement;
 
             XMLHelper xmlhelper = null;
             XElement xmlData = GetElement(packet, ref xmlhelper);
 
-            string strRequest = xmlhelper.ToString();
             iEnhancement = new CommonLib.Control.ImageEnhancement();
 
             iEnhancement.m_nUID = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "camera_uid", "0"));
@@ -1846,15 +1809,12 @@ namespace DllStrgClientMan
         /// </summary>
         protected unsafe int Req_ImageCameraOptions(cmd_header_tag* pHeader, RecvPacket packet)
         {
-            XMLHelper xmlResponse = new XMLHelper("IMAGE_CAMERA_OPTIONS");
-
             CommonLib.Control.ImageCameraOptions iCamera;
             RequestObj req;
 
             XMLHelper xmlhelper = null;
             XElement xmlData = GetElement(packet, ref xmlhelper);
 
-            string strRequest = xmlhelper.ToString();
             iCamera = new CommonLib.Control.ImageCameraOptions();
 
             iCamera.m_nUID = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "camera_uid", "0"));
@@ -1898,8 +1858,6 @@ namespace DllStrgClientMan
         /// </summary>
         protected unsafe int Req_ImageCameraGet(cmd_header_tag* pHeader, RecvPacket packet)
         {
-            XMLHelper xmlResponse = new XMLHelper("IMAGE_CAMERA");
-
             CommonLib.Control.ImageCamera iCamera;
             RequestObj req;
 
@@ -1910,7 +1868,6 @@ namespace DllStrgClientMan
             XElement element_exposure = xmlData.Element("IMAGE_CAMERA_EXPOSURE");
             XElement element_dayNight = xmlData.Element("IMAGE_CAMERA_DAYNIGHT");
 
-            string strRequest = xmlhelper.ToString();
             iCamera = new CommonLib.Control.ImageCamera();
 
             iCamera.m_nUID = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "camera_uid", "0"));
@@ -1953,8 +1910,6 @@ namespace DllStrgClientMan
         /// </summary>
         protected unsafe int Req_ImageCameraSet(cmd_header_tag* pHeader, RecvPacket packet)
         {
-            XMLHelper xmlResponse = new XMLHelper("IMAGE_CAMERA");
-
             CommonLib.Control.ImageCamera iCamera;
             RequestObj req;
 
@@ -1965,7 +1920,6 @@ namespace DllStrgClientMan
             XElement element_exposure = xmlData.Element("IMAGE_CAMERA_EXPOSURE");
             XElement element_dayNight = xmlData.Element("IMAGE_CAMERA_DAYNIGHT");
 
-            string strRequest = xmlhelper.ToString();
             iCamera = new CommonLib.Control.ImageCamera();
 
             iCamera.m_nUID = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "camera_uid", "0"));
@@ -2009,15 +1963,12 @@ namespace DllStrgClientMan
         /// </summary>
         protected unsafe int Req_AutotrackingOptions(cmd_header_tag* pHeader, RecvPacket packet)
         {
-            XMLHelper xmlResponse = new XMLHelper("AUTOTRACKING_OPTIONS");
-
             RequestObj req;
             CommonLib.Control.AutotrackingOptions autoTracking;
 
             XMLHelper xmlhelper = null;
             XElement xmlData = GetElement(packet, ref xmlhelper);
 
-            string strRequest = xmlhelper.ToString();
             autoTracking = new CommonLib.Control.AutotrackingOptions();
 
             autoTracking.m_nUID = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "camera_uid", "0"));
@@ -2054,15 +2005,12 @@ namespace DllStrgClientMan
         /// </summary>
         protected unsafe int Req_AutotrackingControl(cmd_header_tag* pHeader, RecvPacket packet)
         {
-            XMLHelper xmlResponse = new XMLHelper("AUTOTRACKING_CONTROL");
-
             RequestObj req;
             CommonLib.Control.AutotrackingControl autoTrackingControl;
 
             XMLHelper xmlhelper = null;
             XElement xmlData = GetElement(packet, ref xmlhelper);
 
-            string strRequest = xmlhelper.ToString();
             autoTrackingControl = new CommonLib.Control.AutotrackingControl();
 
             autoTrackingControl.m_nUID = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "camera_uid", "0"));
@@ -2100,15 +2048,11 @@ namespace DllStrgClientMan
         /// </summary>
         protected unsafe int Req_AutotrackingGet(cmd_header_tag* pHeader, RecvPacket packet)
         {
-            XMLHelper xmlResponse = new XMLHelper("AUTOTRACKING");
-
             RequestObj req;
             CommonLib.Control.Autotracking autoTracking;
 
             XMLHelper xmlhelper = null;
             XElement xmlData = GetElement(packet, ref xmlhelper);
-
-            string strRequest = xmlhelper.ToString();
 
             autoTracking = new CommonLib.Control.Autotracking();
 
@@ -2146,15 +2090,11 @@ namespace DllStrgClientMan
         /// </summary>
         protected unsafe int Req_AutotrackingSet(cmd_header_tag* pHeader, RecvPacket packet)
         {
-            XMLHelper xmlResponse = new XMLHelper("AUTOTRACKING");
-
             RequestObj req;
             CommonLib.Control.Autotracking autoTracking;
 
             XMLHelper xmlhelper = null;
             XElement xmlData = GetElement(packet, ref xmlhelper);
-
-            string strRequest = xmlhelper.ToString();
 
             autoTracking = new CommonLib.Control.Autotracking();
 
@@ -2193,8 +2133,6 @@ namespace DllStrgClientMan
         /// </summary>
         protected unsafe int Req_ImageFocusOptions(cmd_header_tag* pHeader, RecvPacket packet)
         {
-            XMLHelper xmlResponse = new XMLHelper("IMAGE_FOCUS_OPTIONS");
-
             RequestObj req;
             CommonLib.Control.ImageFocusOptions imageFocus;
 
@@ -2202,7 +2140,6 @@ namespace DllStrgClientMan
             XElement xmlData = GetElement(packet, ref xmlhelper);
             IEnumerable<XElement> element_zoom = xmlData.Elements("ZOOM_CONTROL_LEVEL");
             IEnumerable<XElement> element_focus = xmlData.Elements("FOCUS_CONTROL_LEVEL");
-            string strRequest = xmlhelper.ToString();
             imageFocus = new CommonLib.Control.ImageFocusOptions();
 
             imageFocus.m_nUID = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "camera_uid", "0"));
@@ -2250,15 +2187,12 @@ namespace DllStrgClientMan
         /// </summary>
         protected unsafe int Req_ImageFocusControl(cmd_header_tag* pHeader, RecvPacket packet)
         {
-            XMLHelper xmlResponse = new XMLHelper("IMAGE_FOCUS_CONTROL");
-
             RequestObj req;
             CommonLib.Control.ImageFocusControl imageFocusControl;
 
             XMLHelper xmlhelper = null;
             XElement xmlData = GetElement(packet, ref xmlhelper);
 
-            string strRequest = xmlhelper.ToString();
             imageFocusControl = new CommonLib.Control.ImageFocusControl();
 
             imageFocusControl.m_nUID = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "camera_uid", "0"));
@@ -2293,15 +2227,11 @@ namespace DllStrgClientMan
 
         protected unsafe int Req_Defog(cmd_header_tag* pHeader, RecvPacket packet)
         {
-            XMLHelper xmlResponse = new XMLHelper("DEFOG");
-
             RequestObj req;
             CommonLib.Control.DefogCtrl defog;
 
             XMLHelper xmlhelper = null;
             XElement xmlData = GetElement(packet, ref xmlhelper);
-
-            string strRequest = xmlhelper.ToString();
 
             defog = new CommonLib.Control.DefogCtrl();
 
@@ -2351,7 +2281,6 @@ namespace DllStrgClientMan
             IEnumerable<XElement> xmlData;
             XMLHelper xmlhelper = null;
             xnData = GetElement(packet, ref xmlhelper);
-            string strRequest = xmlhelper.ToString();
 
             req = new RequestObj();
 
@@ -2374,12 +2303,9 @@ namespace DllStrgClientMan
                 Unit camera = ObjectCenter.GetInstance().GetObject(bookmarkObj.m_nCameraUID);
 
                 string strOID = null;
-                byte[] byteOID = new byte[10];
-                Camera camera_temp = new Camera();
                 if (camera is Camera)
                 {
-                    byteOID = ((Camera)camera).m_byteOID;
-                    CommonLib.Control.NVRUtil.ConvertbyteOIDTostrOID(ref strOID, byteOID);
+                    CommonLib.Control.NVRUtil.ConvertbyteOIDTostrOID(ref strOID, ((Camera)camera).m_byteOID);
                 }
                 // strOID stays null when the UID is not a Camera. The check below then rejects the
                 // whole batch.
@@ -2446,13 +2372,9 @@ namespace DllStrgClientMan
             Unit camera = ObjectCenter.GetInstance().GetObject(Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "camera_uid", "0")));
 
             string strOID = null;
-            byte[] byteOID = new byte[10];
-            Camera camera2 = new Camera();
             if (camera is Camera)
             {
-                camera2 = (Camera)camera;
-                byteOID = camera2.m_byteOID;
-                CommonLib.Control.NVRUtil.ConvertbyteOIDTostrOID(ref strOID, byteOID);
+                CommonLib.Control.NVRUtil.ConvertbyteOIDTostrOID(ref strOID, ((Camera)camera).m_byteOID);
             }
 
             bQuery = new CommonLib.Units.BookmarkQuery();
@@ -2501,8 +2423,7 @@ namespace DllStrgClientMan
             thumbnail.m_nUID = Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "uid", "0"));
             // The time is parsed as unsigned and then cast to int for the time_t conversion.
             // Values above int.MaxValue become negative.
-            DateTime dtTime = CommonLib.Control.NVRUtil.ConvertTimeTToDateTime((int)Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "time", "0")), DateTimeKind.Utc);
-            thumbnail.m_tTime = dtTime;
+            thumbnail.m_tTime = CommonLib.Control.NVRUtil.ConvertTimeTToDateTime((int)Convert.ToUInt32(XMLHelper.GetAttribute(xmlData, "time", "0")), DateTimeKind.Utc);
             
             req = new RequestObj();
             req.m_ProtocolType = NIW_PROTOCOL_TYPE.XML;
@@ -2531,15 +2452,11 @@ namespace DllStrgClientMan
 
         protected unsafe int Req_AlarmOutSetup(cmd_header_tag* pHeader, RecvPacket packet)
         {
-            XMLHelper xmlResponse = new XMLHelper("ALARM_OUT_SETUP");
-
             RequestObj req;
             CommonLib.Control.AlarmOutSetup alarmOutSetup;
 
             XMLHelper xmlhelper = null;
             XElement xmlData = GetElement(packet, ref xmlhelper);
-
-            string strRequest = xmlhelper.ToString();
 
             alarmOutSetup = new CommonLib.Control.AlarmOutSetup();
 

@@ -195,7 +195,6 @@ namespace DllStrgClientMan
             this.m_nFrameSequence = 0;
             this.m_nPacketSequence = 0;
             this.m_nMaxByteRate = 0;
-            this.m_TalkData = null;
             this.m_nBlockSendBufferCnt = 0;
             this.m_nStreamType = 0;
 
@@ -208,7 +207,6 @@ namespace DllStrgClientMan
             this.m_nFrameSequence = 0;
             this.m_nPacketSequence = 0;
             this.m_nMaxByteRate = 0;
-            this.m_TalkData = null;
             this.m_nBlockSendBufferCnt = 0;
             this.m_nStreamType = 0;
 
@@ -220,7 +218,6 @@ namespace DllStrgClientMan
             this.m_nFrameSequence = 0;
             this.m_nPacketSequence = 0;
             this.m_nMaxByteRate = 0;
-            this.m_TalkData = null;
             this.m_nBlockSendBufferCnt = 0;
 
             base.m_nPtclType = PROTOCOL_TYPE.PROTOCOL_UDP;
@@ -268,10 +265,7 @@ namespace DllStrgClientMan
 
         protected bool CheckMediaAuthority(CommonLib.MediaObj MedObj)
         {            
-                bool bValid = false;
-                bValid = true;
-
-                return bValid;
+                return true;
         }
 
         protected unsafe void DispatchAudioPacket(MEDIA_HEADER* pHeader, Byte[] btFrame)
@@ -353,7 +347,6 @@ namespace DllStrgClientMan
 
                     TalkCtrl.m_nControl = MEDIA_CONTROL.media_ctrl_talk_stop_ok;
 
-                    TalkData = m_TalkData;
                     byte[] bytes = TalkData.m_btFrameData;
                     int nCurpos = TalkData.m_nCurPos;
 
@@ -753,7 +746,6 @@ namespace DllStrgClientMan
 
         public uint GetVideoUIDWithCameraProfileIndex(uint nCameraUID, int nProfileIndex)
         {
-                Unit t;
                 bool bExist = false;
 
                 Monitor.Enter(m_lstUnit);
@@ -772,9 +764,8 @@ namespace DllStrgClientMan
                         {
                             if (Obj.GetType() == typeof(Video) && ((Video)Obj).m_byteOID[8] == nProfileIndex)
                             {
-                                t = Obj;
                                 Monitor.Exit(m_lstUnit);
-                                return ((Video)t).m_nUID;
+                                return Obj.m_nUID;
                             }
                         }
                     }
