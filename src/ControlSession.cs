@@ -118,9 +118,9 @@ namespace DllStrgClientMan
         /// encodes direction from the sign of nSpeed: positive gives 5, while zero or negative
         /// gives 6. Any control not listed returns 0.
         /// </summary>
-        protected static int MedCtrlCode2VnpCtrl(MEDIA_CONTROL nMedCrtlCode, int nSpeed)
+        protected static int MedCtrlCode2VnpCtrl(MEDIA_CONTROL nMedCtrlCode, int nSpeed)
         {
-            switch (nMedCrtlCode)
+            switch (nMedCtrlCode)
             {
                 case MEDIA_CONTROL.STOP: return 1;
                 case MEDIA_CONTROL.PLAY: return 2;
@@ -609,13 +609,13 @@ namespace DllStrgClientMan
             XElement xmlData = GetElement(packet, ref xmlhelper);
 
             Unit unitObj = null;
-            string strUsedane = XMLHelper.GetAttribute(xmlData, "video_uid");
+            string strVideoUID = XMLHelper.GetAttribute(xmlData, "video_uid");
             string strCtrlData = XMLHelper.GetAttribute(xmlData, "use_dat");
             // Both video_uid and use_dat must be present and non-empty. Otherwise unitObj stays
             // null and -1 is returned.
-            if (strUsedane != "" && strCtrlData != "")
+            if (strVideoUID != "" && strCtrlData != "")
             {
-                uint nUID = Convert.ToUInt32(strUsedane);
+                uint nUID = Convert.ToUInt32(strVideoUID);
                 unitObj = ObjectCenter.GetInstance().GetObject(nUID);
                 // The header's sub-command is overwritten with command_sub from the XML body.
                 pHeader->m_nSubCommand = XMLHelper.ToByte(XMLHelper.GetAttribute(xmlData, "command_sub"));
@@ -687,11 +687,11 @@ namespace DllStrgClientMan
             recData = new CommonLib.Control.Record();
             recData.m_nParentUID = camera.m_nParentPID;
             recData.m_nUID = camera.m_nUID;
-            recData.m_nRecType = (RECORD_TYPE)(pReq->m_nRecTyype);
+            recData.m_nRecType = (RECORD_TYPE)pReq->m_nRecType;
 
             // m_isStartManual is read only when bit value 8 is set in the record type. Otherwise
             // it keeps the Record default.
-            if ((pReq->m_nRecTyype & 8) != 0)
+            if ((pReq->m_nRecType & 8) != 0)
             {
                 recData.m_isStartManual = pReq->m_isStartManual != 0;
             }
@@ -1433,7 +1433,7 @@ namespace DllStrgClientMan
                 FileInfo[] fi = dir.GetFiles("*.bmp");
                 FileInfo[] arrFile = new FileInfo[fi.Length];
                 string[] arrName = new string[fi.Length];
-                long[] tempLongArray = new long[fi.Length];
+                long[] arrKey = new long[fi.Length];
 
                 int nImageCount = 0;
 
@@ -1455,12 +1455,12 @@ namespace DllStrgClientMan
                         arrFile[nImageCount] = finfo;
                         // The first 14 characters are the sort key. For "12345678901234_5.bmp" the
                         // key is 12345678901234. Larger keys count as newer.
-                        tempLongArray[nImageCount] = Convert.ToInt64(finfo.Name.Substring(0, 14));
+                        arrKey[nImageCount] = Convert.ToInt64(finfo.Name.Substring(0, 14));
                         nImageCount++;
                     }
                 }
 
-                // ArraryName[]의 가장 큰 숫자를 추출
+                // arrKey[]의 가장 큰 숫자를 추출
                 long max = 0;
                 int iMax = 0;
 
@@ -1468,7 +1468,7 @@ namespace DllStrgClientMan
                 // and the count check below then skips the selection.
                 for (k = 0; k < nImageCount; k++)
                 {
-                    long tempValue = tempLongArray[k];
+                    long tempValue = arrKey[k];
                     if (tempValue != 0 && tempValue > max)
                     {
                         max = tempValue;
@@ -1493,22 +1493,22 @@ namespace DllStrgClientMan
                     // Sorting
                     for (i = 0; i < nImageCount; i++)
                     {
-                        int min = i;
+                        int iLargest = i;
                         for (j = i + 1; j < nImageCount; j++)
                         {
-                            if (tempLongArray[j] > tempLongArray[min])
+                            if (arrKey[j] > arrKey[iLargest])
                             {
-                                min = j;
+                                iLargest = j;
                             }
                         }
 
-                        long temp = tempLongArray[i];
-                        tempLongArray[i] = tempLongArray[min];
-                        tempLongArray[min] = temp;
+                        long temp = arrKey[i];
+                        arrKey[i] = arrKey[iLargest];
+                        arrKey[iLargest] = temp;
 
                         FileInfo fileInfo = arrFile[i];
-                        arrFile[i] = arrFile[min];
-                        arrFile[min] = fileInfo;
+                        arrFile[i] = arrFile[iLargest];
+                        arrFile[iLargest] = fileInfo;
                     }
 
                     // After the descending sort, indices from nMaxStored upwards hold the smallest
@@ -2312,12 +2312,12 @@ namespace DllStrgClientMan
                 bookmarkObj.m_strCameraOID = strOID;
 
                 // 북마크 설정, 삭제 요청시 유닛이 없으면 북마크 설정 실패 전송
-                Unit unitObj2 = ObjectCenter.GetInstance().GetObject(bookmarkObj.m_nCameraUID);
-                if (unitObj2 == null)
+                Unit unitObj = ObjectCenter.GetInstance().GetObject(bookmarkObj.m_nCameraUID);
+                if (unitObj == null)
                 {
                     req.m_nResCode = RES_CODE.VTAM_UNIT_IS_NULL;
                 }
-                else if (unitObj2.GetType() != typeof(Camera))
+                else if (unitObj.GetType() != typeof(Camera))
                 {
                     req.m_nResCode = RES_CODE.VTAM_UNIT_IS_NULL;
                 }

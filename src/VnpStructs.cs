@@ -119,7 +119,7 @@ namespace DllStrgClientMan
     public unsafe struct vnp_record_tag
     {
         public fixed byte m_aOID[10];
-        public int m_nRecTyype;
+        public int m_nRecType;
         public byte m_isStartManual;
     }
 
